@@ -1,0 +1,94 @@
+using Zaltanix.Core.Analytics;
+
+namespace zaltanix.inapp
+{
+    public class NativeInAppSystemAppStore : NativeInAppSystemPrime31
+    {
+        public enum EError
+        {
+            Unknown,
+            ClientInvalid,
+            PaymentCancelled,
+            PaymentInvalid,
+            PaymentNotAllowed,
+            ProductNotAvailable,
+            PermissionDenied,
+            NetworkConnectionFailed,
+            PermissionRevoked,
+            
+            LoginCancelled = -2,
+            TimedOut = -1001,
+            CannotFindHost = -1003,
+            CannotConnectToHost = -1004,
+            NetworkConnectionLost = -1005,
+            NotConnectedtoInternet = -1009,
+            SecureConnectionFailed = -1200
+        }
+
+        private string _sku;
+
+        public override void Initialize()
+        {
+            base.Initialize();
+            RequestInAppsData();
+        }
+
+        #region InAppSystem
+        protected override void DoPurchase(string sku)
+        {
+            _sku = sku;
+            lastPurchaseResult = PURCHASE_RESULT.IN_PROCESS;
+
+            SendNativeInAppStartedAnalytic(sku);
+        }
+
+        protected override void OnInAppsDataReceived(System.Collections.Generic.Dictionary<string, NativeInApp> products)
+        {
+        }
+        #endregion
+
+        private void SendNativeInAppStartedAnalytic(string productId)
+        {
+            string category = "InApps";
+            string action = "Native";
+            string label = "Started";
+            
+            DesignEvent intervalReached = new DesignEvent(productId, null, new[] {category, action, label});
+            analyticsProvider.SendEvent(intervalReached);
+        }
+
+        private void SendNativeInAppSuccessAnalytic(string productId)
+        {
+            string category = "InApps";
+            string action = "Native";
+            string label = "Success";
+
+            DesignEvent intervalReached = new DesignEvent(productId, null, new[] {category, action, label});
+            analyticsProvider.SendEvent(intervalReached);
+        }
+
+        private void SendNativeInAppCanceledAnalytic(string productId)
+        {
+            string category = "InApps";
+            string action = "Native";
+            string label = "Canceled";
+
+            DesignEvent intervalReached = new DesignEvent(productId, null, new[] {category, action, label});
+            analyticsProvider.SendEvent(intervalReached);
+        }
+
+        private void SendNativeInAppErrorAnalytic(string sku, EError error)
+        {
+            string log = $"Failed to purchase {_sku} with error: {error}";
+            ErrorEvent errorEvent = new ErrorEvent($"FAILED_INAPP_{sku}", ErrorEvent.ESeverity.Info, log);
+            analyticsProvider.SendEvent(errorEvent);
+            
+            string category = "InApps";
+            string action = "Native";
+            string label = "Failed";
+
+            DesignEvent intervalReached = new DesignEvent(sku, null, new[] {category, action, label});
+            analyticsProvider.SendEvent(intervalReached);
+        }
+    }
+}
