@@ -4,7 +4,6 @@ using CodeStage.AntiCheat.ObscuredTypes;
 using zaltanix.kernel;
 using Zaltanix.Core.Analytics;
 using Zaltanix.Frameworks.Assertion.Systems;
-using Zaltanix.Utils.Extensions;
 using UnityEngine;
 using Zenject;
 

@@ -21,6 +21,7 @@ namespace zaltanix.inapp
 
             IAP.init(settings.googlePlayPublicKey);
             _retryCount = 0;
+            _retryDelay = settings.initialRetryDelay;
         }
 
         public override void RequestInAppsData()

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace zaltanix.input
+{
+    public class FilteredInputModule : MonoBehaviour
+    {
+    }
+}
