@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using System.Text;
 using Prime31;
 using Xunit;
 using zaltanix.corebase;
@@ -67,6 +69,39 @@ namespace zaltanix.tests
             Assert.Equal(2, Sent("InApps/Data", "REQUESTED"));
             Frames(1);
             Assert.Equal(3, Sent("InApps/Data", "REQUESTED"));
+            Assert.Equal(new[] {"1", "2"}, analytics.designEvents.Where(sent => sent.id == "RECEIVED_FAILED").Select(sent => sent.parameters["tries"]));
+        }
+
+        [Fact]
+        public void AppStorePurchaseIsCanceledByDefaultAndPaidWithTheStoresReceipt()
+        {
+            NativeInAppSystemAppStore system = Boot<NativeInAppSystemAppStore>();
+            Buy(system);
+            Frames(1);
+            Assert.Equal(PURCHASE_RESULT.CANCEL, result);
+            Assert.Equal(1, Sent("InApps/Native/Canceled", "gems"));
+
+            StoreKitBinding.SetPaid();
+            Buy(system);
+            Frames(1);
+            Assert.Equal(PURCHASE_RESULT.SUCCESS, result);
+            Assert.Contains("\"productId\":\"gems\"", Encoding.UTF8.GetString(Convert.FromBase64String(system.receipt)));
+            Assert.Equal(1, Sent("InApps/Native/Success", "gems"));
+        }
+
+        [Fact]
+        public void AppStoreNetworkErrorIsRetriedUpToMaxTriesThenFails()
+        {
+            settings.maxPurchaseTries = 1;
+            StoreKitBinding.SetFailed((int) NativeInAppSystemAppStore.EError.NotConnectedtoInternet);
+            NativeInAppSystemAppStore system = Boot<NativeInAppSystemAppStore>();
+            Buy(system);
+            Frames(3);
+
+            Assert.Equal(PURCHASE_RESULT.ERROR, result);
+            Assert.Equal(2, Sent("InApps/Native/Failed", "gems"));
+            Assert.Equal(2, analytics.errorEvents.Count(sent => sent.id == "FAILED_INAPP_gems" && sent.message.EndsWith("NotConnectedtoInternet")));
+            Assert.Equal(1, Sent("InApps/Client/Failed", "gems"));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using Zaltanix.Core.Analytics;
+using Prime31;
 
 namespace zaltanix.inapp
 {
@@ -40,6 +41,42 @@ namespace zaltanix.inapp
             lastPurchaseResult = PURCHASE_RESULT.IN_PROCESS;
 
             SendNativeInAppStartedAnalytic(sku);
+
+            StoreKitManager.purchaseSuccessfulEvent += OnAppStorePurchaseSuccess;
+            StoreKitManager.purchaseFailedEvent += OnAppStorePurchaseError;
+            StoreKitBinding.purchaseProduct(sku);
+        }
+
+        private void OnAppStorePurchaseSuccess(string storeReceipt)
+        {
+            UnsubscribeAppStorePurchase();
+
+            receipt = storeReceipt;
+            lastPurchaseResult = PURCHASE_RESULT.SUCCESS;
+            SendNativeInAppSuccessAnalytic(_sku);
+        }
+
+        private void OnAppStorePurchaseError(int errorCode)
+        {
+            UnsubscribeAppStorePurchase();
+
+            EError error = (EError) errorCode;
+            if(error == EError.PaymentCancelled || error == EError.LoginCancelled)
+            {
+                lastPurchaseResult = PURCHASE_RESULT.CANCEL;
+                SendNativeInAppCanceledAnalytic(_sku);
+            }
+            else
+            {
+                lastPurchaseResult = PURCHASE_RESULT.ERROR;
+                SendNativeInAppErrorAnalytic(_sku, error);
+            }
+        }
+
+        private void UnsubscribeAppStorePurchase()
+        {
+            StoreKitManager.purchaseSuccessfulEvent -= OnAppStorePurchaseSuccess;
+            StoreKitManager.purchaseFailedEvent -= OnAppStorePurchaseError;
         }
 
         protected override void OnInAppsDataReceived(System.Collections.Generic.Dictionary<string, NativeInApp> products)

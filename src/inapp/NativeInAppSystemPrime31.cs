@@ -196,6 +196,17 @@ namespace zaltanix.inapp
 
         private void SendInAppDataErrorAnalytic(int tryCount)
         {
+            string category = "InApps";
+            string action = "Data";
+            string label = "RECEIVED_FAILED";
+
+            Dictionary<string, string> parameters = new()
+            {
+                {"tries", tryCount.ToString()}
+            };
+
+            DesignEvent dataError = new DesignEvent(label, parameters, new[] {category, action});
+            analyticsProvider.SendEvent(dataError);
         }
 
         protected abstract void OnInAppsDataReceived(Dictionary<string, NativeInApp> products);
