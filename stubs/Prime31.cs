@@ -39,7 +39,7 @@ namespace Prime31
         {
             products = new List<IAPProduct>();
             GoogleIAB.billingSupported = true;
-            GoogleIAB.SetFailed("User canceled. (response: 1:User Canceled)", 1);
+            GoogleIAB.SetFailed(GoogleIAB.userCanceled, 1);
             GoogleIAB.consumed.Clear();
             GoogleIABManager.billingSupportedEvent = null;
             GoogleIABManager.billingNotSupportedEvent = null;
@@ -79,10 +79,12 @@ namespace Prime31
         public static bool billingSupported = true;
         public static readonly List<string> consumed = new List<string>();
 
+        internal const string userCanceled = "User canceled. (response: 1:User Canceled)";
+
         private static bool _paid;
         private static string _orderId;
-        private static string _failure;
-        private static int _responseCode;
+        private static string _failure = userCanceled;
+        private static int _responseCode = 1;
 
         // A test's own call: purchases are paid, with this order id (null: a test account's purchase has none).
         public static void SetPaid(string orderId)
@@ -140,7 +142,7 @@ namespace Prime31
     {
         public const int paymentCancelled = 2;
 
-        private static int? _errorCode;
+        private static int? _errorCode = paymentCancelled;
 
         // A test's own call: purchases are paid.
         public static void SetPaid()
