@@ -27,7 +27,7 @@ namespace zaltanix.tests
 
             Assert.True(system.areNativeInAppsLoaded);
             Assert.Equal(new[] {"gems", "vip"}, system.nativeInApps.Keys);
-            Assert.Equal(4.99f, system.nativeInApps["vip"].priceValue);
+            Assert.Equal("$4.99", system.nativeInApps["vip"].price);
             Assert.Empty(system.nativeSubcriptions);
         }
 
