@@ -34,7 +34,7 @@ namespace zaltanix.inapp
 
         private void SetNativeInApps()
         {
-            Debug.Log($"Setting native in apps with products = " + _controller.products.all);
+            Debug.Log("Setting native in apps with products = " + _controller.products.all);
 
             foreach(Product product in _controller.products.all)
             {
@@ -150,11 +150,11 @@ namespace zaltanix.inapp
             return PurchaseProcessingResult.Complete;
         }
         
-        public void OnPurchaseFailed(Product i, PurchaseFailureReason p)
+        public void OnPurchaseFailed(Product product, PurchaseFailureReason failureReason)
         {
             lastPurchaseResult = PURCHASE_RESULT.ERROR;
 
-            ErrorEvent errorEvent = new ErrorEvent( "Purchase failed", ErrorEvent.ESeverity.Error, $"{i} failed to purchase because {p.ToString()}");
+            ErrorEvent errorEvent = new ErrorEvent( "Purchase failed", ErrorEvent.ESeverity.Error, $"{product} failed to purchase because {failureReason}");
             _analyticsProvider.SendEvent(errorEvent);
         }
         #endregion
