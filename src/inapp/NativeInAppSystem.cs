@@ -219,8 +219,8 @@ namespace zaltanix.inapp
                 {"sku", sku}
             };
 
-            DesignEvent inAppPurchaseFailed = new DesignEvent(sku, parameters, new[] {category, action, label});
-            analyticsProvider.SendEvent(inAppPurchaseFailed);
+            DesignEvent inAppPurchaseCanceled = new DesignEvent(sku, parameters, new[] {category, action, label});
+            analyticsProvider.SendEvent(inAppPurchaseCanceled);
         }
 
         protected abstract void DoPurchase(string productId);

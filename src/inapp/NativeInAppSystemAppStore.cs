@@ -90,8 +90,8 @@ namespace zaltanix.inapp
             string action = "Native";
             string label = "Started";
             
-            DesignEvent intervalReached = new DesignEvent(productId, null, new[] {category, action, label});
-            analyticsProvider.SendEvent(intervalReached);
+            DesignEvent nativeInAppStarted = new DesignEvent(productId, null, new[] {category, action, label});
+            analyticsProvider.SendEvent(nativeInAppStarted);
         }
 
         private void SendNativeInAppSuccessAnalytic(string productId)
@@ -100,8 +100,8 @@ namespace zaltanix.inapp
             string action = "Native";
             string label = "Success";
 
-            DesignEvent intervalReached = new DesignEvent(productId, null, new[] {category, action, label});
-            analyticsProvider.SendEvent(intervalReached);
+            DesignEvent nativeInAppSuccess = new DesignEvent(productId, null, new[] {category, action, label});
+            analyticsProvider.SendEvent(nativeInAppSuccess);
         }
 
         private void SendNativeInAppCanceledAnalytic(string productId)
@@ -110,8 +110,8 @@ namespace zaltanix.inapp
             string action = "Native";
             string label = "Canceled";
 
-            DesignEvent intervalReached = new DesignEvent(productId, null, new[] {category, action, label});
-            analyticsProvider.SendEvent(intervalReached);
+            DesignEvent nativeInAppCanceled = new DesignEvent(productId, null, new[] {category, action, label});
+            analyticsProvider.SendEvent(nativeInAppCanceled);
         }
 
         private void SendNativeInAppErrorAnalytic(string sku, EError error)
@@ -124,8 +124,8 @@ namespace zaltanix.inapp
             string action = "Native";
             string label = "Failed";
 
-            DesignEvent intervalReached = new DesignEvent(sku, null, new[] {category, action, label});
-            analyticsProvider.SendEvent(intervalReached);
+            DesignEvent nativeInAppFailed = new DesignEvent(sku, null, new[] {category, action, label});
+            analyticsProvider.SendEvent(nativeInAppFailed);
         }
     }
 }

@@ -95,8 +95,8 @@ namespace zaltanix.inapp
                     $"#InApp# Product list has fewer elements than required SKUs found in InApps defined in the GameStatic. Required: {Skus.Length} Received: {products.Count}";
                 
                 Debug.LogWarning(warning);
-                ErrorEvent event1 = new ErrorEvent("INAPP_LIST_INVALID", ErrorEvent.ESeverity.Debug, warning);
-                _analyticsProvider.SendEvent(event1);
+                ErrorEvent errorEvent = new ErrorEvent("INAPP_LIST_INVALID", ErrorEvent.ESeverity.Debug, warning);
+                _analyticsProvider.SendEvent(errorEvent);
             }
             
             foreach(var localSku in Skus)
@@ -106,8 +106,8 @@ namespace zaltanix.inapp
                     string error =
                         $"SKU {localSku} in the GameStaticModel has no native InApp with that SKU defined in the platform store.";
                     Debug.LogError($"#InApp# {error}");
-                    ErrorEvent event1 = new ErrorEvent("SKU_MISSING_INAPP", ErrorEvent.ESeverity.Debug, error);
-                    _analyticsProvider.SendEvent(event1);
+                    ErrorEvent errorEvent = new ErrorEvent("SKU_MISSING_INAPP", ErrorEvent.ESeverity.Debug, error);
+                    _analyticsProvider.SendEvent(errorEvent);
                 }
             }
 
@@ -171,8 +171,8 @@ namespace zaltanix.inapp
             string action = "Data";
             string label = "REQUESTED";
 
-            DesignEvent intervalReached = new DesignEvent(label, null, new[] {category, action});
-            analyticsProvider.SendEvent(intervalReached);
+            DesignEvent dataRequested = new DesignEvent(label, null, new[] {category, action});
+            analyticsProvider.SendEvent(dataRequested);
         }
         
         private void SendInAppDataReceivedAnalytic()
@@ -181,8 +181,8 @@ namespace zaltanix.inapp
             string action = "Data";
             string label = "RECEIVED_OK";
 
-            DesignEvent intervalReached = new DesignEvent(label, null, new[] {category, action});
-            analyticsProvider.SendEvent(intervalReached);
+            DesignEvent dataReceived = new DesignEvent(label, null, new[] {category, action});
+            analyticsProvider.SendEvent(dataReceived);
         }
         
         private void SendInAppReceivedAnalytic(string productId)
@@ -190,8 +190,8 @@ namespace zaltanix.inapp
             string category = "InApps";
             string action = "Data";
 
-            DesignEvent intervalReached = new DesignEvent(productId, null, new[] {category, action});
-            analyticsProvider.SendEvent(intervalReached);
+            DesignEvent inAppReceived = new DesignEvent(productId, null, new[] {category, action});
+            analyticsProvider.SendEvent(inAppReceived);
         }
 
         private void SendInAppDataErrorAnalytic(int tryCount)
